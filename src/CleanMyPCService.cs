@@ -17,7 +17,6 @@ using System.Reflection;
 using CleanMyPC.Data;
 using System.Web;
 using CleanMyPC.Patching;
-using CodecUtilities;
 
 namespace CleanMyPCService
 {
@@ -96,8 +95,19 @@ namespace CleanMyPCService
         private static readonly object settingsChangingLockObj = new object();
         public static object SettingsChangingLockObj { get { return settingsChangingLockObj; } }
 
+        /// <summary>
+        /// Appends a time-stamped line to CleanMyPCService.log in the service folder.
+        /// </summary>
         public static void Log(string msg)
         {
+            lock (dispatcherLock)
+            {
+                try
+                {
+                    File.AppendAllText(Path.Combine(servicePath, "CleanMyPCService.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff ") + msg + Environment.NewLine);
+                }
+                catch (IOException) { }
+            }
         }
 
         /// <summary>
@@ -260,7 +270,7 @@ namespace CleanMyPCService
 
                 // Clock changes are tracked from the System log on this branch and from the
                 // Security audit log on the other; each branch wires its own handler.
-                if (SystemProfiler.OsVersion >= System.Runtime.InteropServices.OSVersion.W2K)
+                if (SystemProfiler.OsVersion >= OsVersion.OsVersion_W2K)
                 {
 
                     systemEventsLog = new EventLog("System");

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Windows.Threading;
 using CleanMyPCService.ReminderWatchers;
-using Common.Processes;
 using RegistryCleaner;
 using Common;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using CleanMyPC.Common.Environment;
 using Common;
 
 namespace CleanMyPCService.ReminderWatchers
