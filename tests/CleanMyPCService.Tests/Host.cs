@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CleanMyPCService.Tests
+{
+    /// <summary>
+    /// What the tests share: the host stand-in's patches, applied before anything touches the
+    /// service, and the service's folders and processes.
+    /// </summary>
+    static class Host
+    {
+        public static readonly string Bin = Path.GetDirectoryName(typeof(CleanMyPCService).Assembly.Location);
+
+        static Host()
+        {
+            WindowsHost.Patch(false);
+        }
+
+        public static void Ensure() { }
+
+        /// <summary>
+        /// A new service folder holding the service and its stand-ins.
+        /// </summary>
+        public static string NewServiceFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "cmpsvc-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (string file in Directory.GetFiles(Bin).Where(f => f.EndsWith(".exe") || f.EndsWith(".dll")))
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            return folder;
+        }
+
+        public static Process Start(string file, string arguments, string folder, IDictionary<string, string> environment = null)
+        {
+            var info = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = folder };
+            foreach (var variable in environment ?? new Dictionary<string, string>())
+                info.EnvironmentVariables[variable.Key] = variable.Value;
+            return Process.Start(info);
+        }
+
+        public static int Run(string file, string arguments, string folder, out string output, IDictionary<string, string> environment = null)
+        {
+            using (Process process = Start(file, arguments, folder, environment))
+            {
+                output = process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(60000));
+                return process.ExitCode;
+            }
+        }
+
+        /// <summary>
+        /// Polls until the condition holds, for 20 s at the most.
+        /// </summary>
+        public static bool WaitFor(Func<bool> condition, int milliseconds = 20000)
+        {
+            for (var watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < milliseconds; Thread.Sleep(100))
+                if (condition())
+                    return true;
+            return condition();
+        }
+
+        public static string ReadAll(string path)
+        {
+            return File.Exists(path) ? File.ReadAllText(path) : "";
+        }
+
+        /// <summary>
+        /// A process under the given name, as the switches and watchers look processes up.
+        /// </summary>
+        public static Process StartNamed(string name)
+        {
+            string copy = Path.Combine(Path.GetTempPath(), name);
+            if (!File.Exists(copy))
+                File.Copy("/bin/sleep", copy);
+            return Process.Start(copy, "300");
+        }
+    }
+
+    /// <summary>
+    /// The service started by mono-service in its own folder, as the README starts it, and
+    /// stopped with SIGTERM.
+    /// </summary>
+    sealed class ServiceRun : IDisposable
+    {
+        public readonly string Folder;
+        private readonly int pid;
+
+        public ServiceRun(string folder, IDictionary<string, string> environment = null)
+        {
+            Folder = folder;
+            string lockFile = Path.Combine(folder, "service.lock");
+            File.Delete(lockFile);
+            string output;
+            Assert.Equal(0, Host.Run("mono-service", "-l:" + lockFile + " -d:" + folder + " " + Path.Combine(folder, "WindowsHost.exe"), folder, out output, environment));
+            Assert.True(Host.WaitFor(() => Log.Contains("SERVICE STARTED") && File.Exists(lockFile)), Log);
+            pid = int.Parse(File.ReadAllText(lockFile).Trim());
+        }
+
+        public string Log
+        {
+            get { return Host.ReadAll(Path.Combine(Folder, "CleanMyPCService.log")); }
+        }
+
+        public bool Running
+        {
+            get { return Directory.Exists("/proc/" + pid); }
+        }
+
+        public void Dispose()
+        {
+            Process.Start("kill", pid.ToString()).WaitForExit();
+            Assert.True(Host.WaitFor(() => !Running), "the service did not end");
+        }
+    }
+}
