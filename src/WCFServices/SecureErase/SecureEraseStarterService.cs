@@ -41,7 +41,11 @@ namespace CleanMyPCService.WCFServices.SecureErase
             {
                 if (stopForAllUsers || !UserSettings.Current.EnableSecureEraseDropAgent)
                 {
-                    foreach (Process agent in Process.GetProcessesByName(ProgramNames.SecureEraseDropAgentProcessName))
+                    // Mono names a process by its runtime, so the agents this service started
+                    // are ended by their handles as well as by name.
+                    var running = new List<Process>(agents.Values);
+                    running.AddRange(Process.GetProcessesByName(ProgramNames.SecureEraseDropAgentProcessName));
+                    foreach (Process agent in running)
                     {
                         try
                         {
@@ -55,8 +59,8 @@ namespace CleanMyPCService.WCFServices.SecureErase
 
                 if (sessionId == -1)
                     sessionId = CmpProcessCreation.GetActiveSessionId();
-                Process running;
-                if (agents.TryGetValue(sessionId, out running) && !running.HasExited)
+                Process agentInSession;
+                if (agents.TryGetValue(sessionId, out agentInSession) && !agentInSession.HasExited)
                     return;
                 agents[sessionId] = CmpProcessCreation.StartProcess(ProgramNames.SecureEraseDropAgentProcessName + ".exe", inGuiShell ? GuiShellSwitch : "", sessionId);
             }
