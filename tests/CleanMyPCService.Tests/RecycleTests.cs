@@ -74,13 +74,6 @@ namespace CleanMyPCService.Tests
             Write("e.txt", 1);
             AssertSize(101);
             Assert.True(CleanMyPCWacther.NeedCleanRecycle);
-
-            ServiceFixture.SaveSettings(settings => settings.AdvancedRecycleMonitorSize = 0);
-            fixture.Service.Command(CmpSystemResetCommands.ReloadSettings);
-            Assert.False(CleanMyPCWacther.NeedCleanRecycle);
-            ServiceFixture.SaveSettings(settings => settings.AdvancedRecycleMonitorSize = 100);
-            fixture.Service.Command(CmpSystemResetCommands.ReloadSettings);
-            Assert.True(CleanMyPCWacther.NeedCleanRecycle);
         }
 
         [Fact]

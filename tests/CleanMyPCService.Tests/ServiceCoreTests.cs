@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using CleanMyPC.Common;
 using CleanMyPC.Data;
+using Common;
 using Xunit;
 
 namespace CleanMyPCService.Tests
@@ -75,6 +77,43 @@ namespace CleanMyPCService.Tests
                 "System.Diagnostics.EventLog.WriteEvent(\"Kernel-General\", new System.Diagnostics.EventInstance(1, 0, System.Diagnostics.EventLogEntryType.Information), \"" + newTime + "\", \"" + oldTime + "\");\n");
             string output;
             Host.Run("csharp", script, folder, out output, environment);
+        }
+    }
+
+    /// <summary>
+    /// The custom command ReloadSettings, sent by the caller that plays the SCM's part.
+    /// </summary>
+    [Collection("Service")]
+    public class SettingsReloadTests
+    {
+        private readonly ServiceFixture fixture;
+
+        public SettingsReloadTests(ServiceFixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
+        [Fact]
+        public void Reload_settings_switches_recycle_monitoring_and_restarts_the_drop_agent_for_a_new_language()
+        {
+            ServiceFixture.SaveSettings(settings => settings.AdvancedRecycleMonitorSize = 0);
+            fixture.Service.Command(CmpSystemResetCommands.ReloadSettings);
+            Assert.False(CleanMyPCWacther.DoRecycleMonitoring);
+            Assert.False(CleanMyPCWacther.NeedCleanRecycle);
+
+            var agents = WcfTests.Agents();
+            ServiceFixture.SaveSettings(settings => { settings.AdvancedRecycleMonitorSize = 100; settings.InterfaceLanguage = "Deutsch"; });
+            try
+            {
+                fixture.Service.Command(CmpSystemResetCommands.ReloadSettings);
+                Assert.True(CleanMyPCWacther.DoRecycleMonitoring);
+                Assert.True(Host.WaitFor(() => WcfTests.Agents().Except(agents).Count() == 1 && agents.Except(WcfTests.Agents()).Any()));
+            }
+            finally
+            {
+                ServiceFixture.SaveSettings(settings => settings.InterfaceLanguage = "English");
+                fixture.Service.Command(CmpSystemResetCommands.ReloadSettings);
+            }
         }
     }
 }
