@@ -24,7 +24,6 @@ namespace CleanMyPCService.Tests
             foreach (string entry in Directory.GetFileSystemEntries(bin))
                 if (File.Exists(entry)) File.Delete(entry); else Directory.Delete(entry, true);
             Assert.True(Host.WaitFor(() => CleanMyPCWacther.SizeComputed && CleanMyPCWacther.TrashSize == 0), "size " + CleanMyPCWacther.TrashSize);
-            new TrashMonitorClient().Channel.SetAutomaticCleanupWindowIsOpen(false);
         }
 
         /// <summary>
@@ -80,7 +79,6 @@ namespace CleanMyPCService.Tests
         public void The_client_hears_of_a_changed_bin_over_the_limit_once_the_detector_has_ticked()
         {
             var client = new TrashMonitorClient();
-            client.Channel.SetAutomaticCleanupWindowIsOpen(false);
             CleanMyPCWacther.RecycleBinTimerElapsed = false;
             Write("big.txt", 150);
             AssertSize(150);
@@ -137,6 +135,7 @@ namespace CleanMyPCService.Tests
         [Fact]
         public void Files_arriving_in_the_bin_give_one_reminder_two_seconds_after_the_last()
         {
+            new TrashMonitorClient();
             ServiceFixture.ClearReminders();
             Recycle(bin, "$rone001.txt");
             Assert.True(Host.WaitFor(() => ServiceFixture.Reminders != ""));

@@ -6,7 +6,8 @@ using CleanMyPCService.WCFServices.TrashMonitor;
 namespace CleanMyPCService.Tests
 {
     /// <summary>
-    /// A desktop program's session with the trash monitor, keeping what its callbacks receive.
+    /// A desktop program's session with the trash monitor, its window closed, keeping what its
+    /// callbacks receive; once made it is the newest.
     /// </summary>
     [CallbackBehavior(UseSynchronizationContext = false, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class TrashMonitorClient : ITrashMonitorNTServiceCallback
@@ -20,6 +21,9 @@ namespace CleanMyPCService.Tests
         {
             Channel = new DuplexChannelFactory<ITrashMonitorNTService>(new InstanceContext(this), WCFHostParameters.CreateBinding(),
                 new EndpointAddress(WCFHostParameters.GetDefaultHostParameters(WCFServiceName.TrashMonitor).Address)).CreateChannel();
+            TrashMonitorNTService previous = TrashMonitorNTService.Instance;
+            Channel.SetAutomaticCleanupWindowIsOpen(false);
+            Xunit.Assert.True(Host.WaitFor(() => TrashMonitorNTService.Instance != previous), "no session of this client");
         }
 
         public void TrashSizeChanged(long trashSize) { lock (Sizes) Sizes.Add(trashSize); }

@@ -35,7 +35,7 @@ namespace CleanMyPCService.Tests
         {
             { WCFServiceName.Logging, () => ServiceFixture.Client<ILoggingService>(WCFServiceName.Logging).Log("ping") },
             { WCFServiceName.CmpDataFiles, () => ServiceFixture.Client<ICmpDataFilesService>(WCFServiceName.CmpDataFiles).GetFile(UserSettings.PathToSave) },
-            { WCFServiceName.TrashMonitor, () => new TrashMonitorClient().Channel.SetAutomaticCleanupWindowIsOpen(false) },
+            { WCFServiceName.TrashMonitor, () => new TrashMonitorClient() },
             { WCFServiceName.SecureEraseDropAgent, () => ServiceFixture.Client<ISecureEraseStarterService>(WCFServiceName.SecureEraseDropAgent).ReportEraseDropAgentClosed(-2) },
             { WCFServiceName.ActivationNT, () => ServiceFixture.Client<IActivationNTService>(WCFServiceName.ActivationNT).ReportActivation() }
         };
@@ -104,15 +104,12 @@ namespace CleanMyPCService.Tests
         {
             var first = new TrashMonitorClient();
             first.Channel.SetAutomaticCleanupWindowIsOpen(true);
-            Assert.True(Host.WaitFor(() => TrashMonitorNTService.Instance != null));
             ServiceFixture.ClearReminders();
             RecycleTests.Recycle(fixture.Recycler, "$rwin001.txt");
             Assert.False(Host.WaitFor(() => ServiceFixture.Reminders != "", 5000));
 
             // A second client's session takes over; the first one's window no longer counts.
-            TrashMonitorNTService firstInstance = TrashMonitorNTService.Instance;
-            new TrashMonitorClient().Channel.SetAutomaticCleanupWindowIsOpen(false);
-            Assert.True(Host.WaitFor(() => TrashMonitorNTService.Instance != firstInstance));
+            new TrashMonitorClient();
             first.Channel.SetAutomaticCleanupWindowIsOpen(true);
             RecycleTests.Recycle(fixture.Recycler, "$rwin002.txt");
             Assert.True(Host.WaitFor(() => ServiceFixture.Reminders == "-cmdline ReminderName=CleanedUp1\n"), ServiceFixture.Reminders);
