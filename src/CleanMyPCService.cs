@@ -106,7 +106,7 @@ namespace CleanMyPCService
                 {
                     File.AppendAllText(Path.Combine(servicePath, "CleanMyPCService.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff ") + msg + Environment.NewLine);
                 }
-                catch (IOException) { }
+                catch (Exception) { }
             }
         }
 

@@ -84,6 +84,19 @@ namespace CleanMyPCService.Tests
     }
 
     /// <summary>
+    /// A test that runs the service in a new service folder of its own, deleted afterwards.
+    /// </summary>
+    public abstract class InServiceFolder : IDisposable
+    {
+        protected readonly string folder = Host.NewServiceFolder();
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
+    /// <summary>
     /// The service started by mono-service in its own folder, as the README starts it, and
     /// stopped with SIGTERM.
     /// </summary>

@@ -1,4 +1,3 @@
-using System;
 using System.Diagnostics;
 using System.IO;
 using Xunit;
@@ -8,15 +7,8 @@ namespace CleanMyPCService.Tests
     /// <summary>
     /// The switches, run as the README runs them: mono WindowsHost.exe SWITCH in a service folder.
     /// </summary>
-    public class ProgramTests : IDisposable
+    public class ProgramTests : InServiceFolder
     {
-        private readonly string folder = Host.NewServiceFolder();
-
-        public void Dispose()
-        {
-            Directory.Delete(folder, true);
-        }
-
         private int Switch(string name, out string output)
         {
             return Host.Run("mono", Path.Combine(folder, "WindowsHost.exe") + " " + name, folder, out output);

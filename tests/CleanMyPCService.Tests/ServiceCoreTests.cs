@@ -12,15 +12,8 @@ namespace CleanMyPCService.Tests
     /// <summary>
     /// The service's start-up and clock changes, in a service folder of their own under mono-service.
     /// </summary>
-    public class ServiceCoreTests : IDisposable
+    public class ServiceCoreTests : InServiceFolder
     {
-        private readonly string folder = Host.NewServiceFolder();
-
-        public void Dispose()
-        {
-            Directory.Delete(folder, true);
-        }
-
         private string InFolder(string name)
         {
             return Path.Combine(folder, name);
