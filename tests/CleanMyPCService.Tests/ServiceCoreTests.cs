@@ -40,6 +40,7 @@ namespace CleanMyPCService.Tests
             SaveSettings(new UserSettings { CountOfProgramRun = 1, EnableSecureEraseDropAgent = true });
             using (var service = new ServiceRun(folder))
                 Assert.True(Host.WaitFor(() => Host.ReadAll(InFolder("SecureEraseDropAgent.log")) == "-guishell\n\n"), service.Log);
+            Assert.True(Host.WaitFor(() => WcfTests.Agents(folder).Count == 0), "OnStop left the drop agent running");
         }
 
         [Fact]

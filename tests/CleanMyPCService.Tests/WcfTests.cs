@@ -149,11 +149,11 @@ namespace CleanMyPCService.Tests
         }
 
         /// <summary>
-        /// The drop agents of the test folder that run now.
+        /// The drop agents of a service folder, the test folder by default, that run now.
         /// </summary>
-        public static List<int> Agents()
+        public static List<int> Agents(string folder = null)
         {
-            string agent = Path.Combine(Host.Bin, "SecureEraseDropAgent.exe");
+            string agent = Path.Combine(folder ?? Host.Bin, "SecureEraseDropAgent.exe");
             return Directory.GetDirectories("/proc").Where(process =>
             {
                 try { return File.ReadAllText(process + "/cmdline").Contains(agent); }
