@@ -96,10 +96,9 @@ namespace RegistryCleaner
 
         private void ScanAll()
         {
-            ScanSection("Run (HKCU)", Registry.CurrentUser, StartupManager.RunKey, false, key =>
-                ValuesNamingMissingFiles(key, name => StartupManager.GetFilePath(Convert.ToString(key.GetValue(name)))));
-            ScanSection("Run (HKLM)", Registry.LocalMachine, StartupManager.RunKey, false, key =>
-                ValuesNamingMissingFiles(key, name => StartupManager.GetFilePath(Convert.ToString(key.GetValue(name)))));
+            foreach (RegistryKey root in new[] { Registry.CurrentUser, Registry.LocalMachine })
+                ScanSection("Run (" + root.Name + ")", root, StartupManager.RunKey, false, key =>
+                    ValuesNamingMissingFiles(key, name => StartupManager.GetFilePath(Convert.ToString(key.GetValue(name)))));
             ScanSection("App Paths", Registry.LocalMachine, AppPathsKey, true, key =>
                 ValuesNamingMissingFiles(key, name => name == "" ? Convert.ToString(key.GetValue(name)).Trim('"') : null));
             ScanSection("SharedDLLs", Registry.LocalMachine, SharedDllsKey, false, key =>
