@@ -88,6 +88,7 @@ namespace CleanMyPCService.Tests
             Assert.True(Host.WaitFor(() => client.Sizes.SequenceEqual(new long[] { 150 })));
 
             File.Delete(Path.Combine(bin, "big.txt"));
+            AssertSize(0);
             Write("small.txt", 50);
             AssertSize(50);
             detector.OnTimerElapsed(null);
