@@ -2,11 +2,16 @@
 // Dispatcher.Invoke(DispatcherPriority, Delegate) queues the call and then blocks for ever; this
 // host makes it run the delegate on the dispatcher's thread and return its result. Mono's
 // ServiceBase.RequestAdditionalTime throws; with no SCM to ask for more time, it does nothing here.
+// Mono's ServiceController throws from every call to the SCM; here it is a plain stand-in SCM for
+// this one service in this host's folder: Start runs mono-service with CleanMyPCService.lock, Stop
+// sends SIGTERM to the pid in that lock, and Status is Running while that pid lives.
 // Started with
 // arguments it reports an interactive launch, as a console on Windows does. Then it runs
 // CleanMyPCService.exe's own Main with the same arguments; mono-service starts it with none, so
 // Main runs the service as the SCM would.
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.ServiceProcess;
 using System.Threading;
 using System.Windows.Threading;
@@ -27,6 +32,12 @@ public static class WindowsHost
             prefix: new HarmonyMethod(typeof(WindowsHost), nameof(InvokePrefix)));
         harmony.Patch(AccessTools.Method(typeof(ServiceBase), "RequestAdditionalTime"),
             prefix: new HarmonyMethod(typeof(WindowsHost), nameof(SkipPrefix)));
+        foreach (string name in new[] { "Start", "Stop", "Refresh", "Close" })
+            harmony.Patch(AccessTools.Method(typeof(ServiceController), name, Type.EmptyTypes),
+                prefix: new HarmonyMethod(typeof(WindowsHost), name.StartsWith("S") ? name + "Prefix" : nameof(SkipPrefix)));
+        foreach (string name in new[] { "ServiceName", "Status" })
+            harmony.Patch(AccessTools.PropertyGetter(typeof(ServiceController), name),
+                prefix: new HarmonyMethod(typeof(WindowsHost), name + "Prefix"));
         if (interactiveLaunch)
             harmony.Patch(AccessTools.PropertyGetter(typeof(Environment), nameof(Environment.UserInteractive)),
                 prefix: new HarmonyMethod(typeof(WindowsHost), nameof(UserInteractivePrefix)));
@@ -34,6 +45,41 @@ public static class WindowsHost
 
     static bool SkipPrefix()
     {
+        return false;
+    }
+
+    static readonly string folder = Path.GetDirectoryName(typeof(WindowsHost).Assembly.Location);
+    static readonly string lockFile = Path.Combine(folder, "CleanMyPCService.lock");
+
+    static string ServicePid()
+    {
+        string pid = File.Exists(lockFile) ? File.ReadAllText(lockFile).Trim() : "";
+        return pid.Length > 0 && Directory.Exists("/proc/" + pid) ? pid : null;
+    }
+
+    static bool StartPrefix()
+    {
+        Process.Start("mono-service", "-l:" + lockFile + " -d:" + folder + " " + Path.Combine(folder, "WindowsHost.exe")).WaitForExit();
+        return false;
+    }
+
+    static bool StopPrefix()
+    {
+        string pid = ServicePid();
+        if (pid != null)
+            Process.Start("kill", pid).WaitForExit();
+        return false;
+    }
+
+    static bool ServiceNamePrefix(string ____name, ref string __result)
+    {
+        __result = ____name;
+        return false;
+    }
+
+    static bool StatusPrefix(ref ServiceControllerStatus __result)
+    {
+        __result = ServicePid() != null ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
         return false;
     }
 

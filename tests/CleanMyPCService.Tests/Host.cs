@@ -56,6 +56,14 @@ namespace CleanMyPCService.Tests
         }
 
         /// <summary>
+        /// mono WindowsHost.exe SWITCH, run from the service folder as the README runs it.
+        /// </summary>
+        public static int Switch(string folder, string name, out string output, IDictionary<string, string> environment = null)
+        {
+            return Run("mono", "WindowsHost.exe " + name, folder, out output, environment);
+        }
+
+        /// <summary>
         /// Polls until the condition holds, for 20 s at the most.
         /// </summary>
         public static bool WaitFor(Func<bool> condition, int milliseconds = 20000)
@@ -97,23 +105,26 @@ namespace CleanMyPCService.Tests
     }
 
     /// <summary>
-    /// The service started by mono-service in its own folder, as the README starts it, and
-    /// stopped with SIGTERM.
+    /// The service started with the start switch in its own folder, as the README starts it, and
+    /// stopped with the stop switch.
     /// </summary>
     sealed class ServiceRun : IDisposable
     {
         public readonly string Folder;
-        private readonly int pid;
+        private readonly IDictionary<string, string> environment;
+        private readonly string lockFile;
+        private readonly string pid;
 
         public ServiceRun(string folder, IDictionary<string, string> environment = null)
         {
             Folder = folder;
-            string lockFile = Path.Combine(folder, "service.lock");
-            File.Delete(lockFile);
+            this.environment = environment;
+            lockFile = Path.Combine(folder, "CleanMyPCService.lock");
+            int logged = Log.Length;
             string output;
-            Assert.Equal(0, Host.Run("mono-service", "-l:" + lockFile + " -d:" + folder + " " + Path.Combine(folder, "WindowsHost.exe"), folder, out output, environment));
-            Assert.True(Host.WaitFor(() => Log.Contains("SERVICE STARTED") && File.Exists(lockFile)), Log);
-            pid = int.Parse(File.ReadAllText(lockFile).Trim());
+            Assert.Equal(0, Switch("start", out output));
+            Assert.True(Host.WaitFor(() => Log.Substring(logged).Contains("SERVICE STARTED") && Host.ReadAll(lockFile).Trim() != ""), Log);
+            pid = File.ReadAllText(lockFile).Trim();
         }
 
         public string Log
@@ -121,15 +132,16 @@ namespace CleanMyPCService.Tests
             get { return Host.ReadAll(Path.Combine(Folder, "CleanMyPCService.log")); }
         }
 
-        public bool Running
+        public int Switch(string name, out string output)
         {
-            get { return Directory.Exists("/proc/" + pid); }
+            return Host.Switch(Folder, name, out output, environment);
         }
 
         public void Dispose()
         {
-            Process.Start("kill", pid.ToString()).WaitForExit();
-            Assert.True(Host.WaitFor(() => !Running), "the service did not end");
+            string output;
+            Assert.Equal(0, Switch("stop", out output));
+            Assert.True(Host.WaitFor(() => !Directory.Exists("/proc/" + pid) && !File.Exists(lockFile)), "the service did not end");
         }
     }
 }

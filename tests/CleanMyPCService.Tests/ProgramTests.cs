@@ -1,5 +1,8 @@
+using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net.Sockets;
 using Xunit;
 
 namespace CleanMyPCService.Tests
@@ -11,7 +14,7 @@ namespace CleanMyPCService.Tests
     {
         private int Switch(string name, out string output)
         {
-            return Host.Run("mono", Path.Combine(folder, "WindowsHost.exe") + " " + name, folder, out output);
+            return Host.Switch(folder, name, out output);
         }
 
         [Fact]
@@ -34,24 +37,14 @@ namespace CleanMyPCService.Tests
         }
 
         [Fact]
-        public void Is_running_answers_1_without_an_SCM_and_2_while_the_reminder_program_runs()
+        public void Is_running_answers_2_while_the_reminder_program_runs()
         {
-            string output;
-            Assert.Equal(1, Switch("is_running", out output));
             using (Process reminders = Host.StartNamed("ReminderSystem"))
             {
+                string output;
                 Assert.Equal(2, Switch("is_running", out output));
                 reminders.Kill();
             }
-        }
-
-        [Theory]
-        [InlineData("start")]
-        [InlineData("stop")]
-        public void Start_and_stop_swallow_the_missing_SCM(string name)
-        {
-            string output;
-            Assert.Equal(0, Switch(name, out output));
         }
 
         [Fact]
@@ -65,14 +58,30 @@ namespace CleanMyPCService.Tests
             }
         }
 
+        private static bool Listens(int port)
+        {
+            try
+            {
+                using (new TcpClient("localhost", port))
+                    return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
         [Fact]
-        public void The_service_starts_under_mono_service_and_ends_on_SIGTERM()
+        public void Start_is_running_and_stop_run_and_end_the_service_through_the_SCM_stand_in()
         {
             var service = new ServiceRun(folder);
+            Assert.True(Host.WaitFor(() => service.Log.Split(new[] { "WCF host opened" }, StringSplitOptions.None).Length == 6), service.Log);
+            Assert.True(Listens(8731));
+            string output;
+            Assert.Equal(0, service.Switch("is_running", out output));
             service.Dispose();
-            string log = service.Log;
-            foreach (string step in new[] { "START MAIN", "RUNNEED", "CNT ATTEMPTS = 1", "Starting wcf", "SERVICE STARTED", "ENDED pcReminderService", "END MAIN" })
-                Assert.Contains(step, log);
+            Assert.Contains("ENDED pcReminderService", service.Log);
+            Assert.DoesNotContain(Enumerable.Range(8731, 5), Listens);
         }
     }
 }
