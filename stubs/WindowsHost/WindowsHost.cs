@@ -5,6 +5,7 @@
 // Mono's ServiceController throws from every call to the SCM; here it is a plain stand-in SCM for
 // this one service in this host's folder: Start runs mono-service with CleanMyPCService.lock, Stop
 // sends SIGTERM to the pid in that lock, and Status is Running while that pid lives.
+// A drive mounted under /media/, where Linux mounts removable media, reports itself Removable.
 // Started with
 // arguments it reports an interactive launch, as a console on Windows does. Then it runs
 // CleanMyPCService.exe's own Main with the same arguments; mono-service starts it with none, so
@@ -38,6 +39,8 @@ public static class WindowsHost
         foreach (string name in new[] { "ServiceName", "Status" })
             harmony.Patch(AccessTools.PropertyGetter(typeof(ServiceController), name),
                 prefix: new HarmonyMethod(typeof(WindowsHost), name + "Prefix"));
+        harmony.Patch(AccessTools.PropertyGetter(typeof(DriveInfo), nameof(DriveInfo.DriveType)),
+            postfix: new HarmonyMethod(typeof(WindowsHost), nameof(DriveTypePostfix)));
         if (interactiveLaunch)
             harmony.Patch(AccessTools.PropertyGetter(typeof(Environment), nameof(Environment.UserInteractive)),
                 prefix: new HarmonyMethod(typeof(WindowsHost), nameof(UserInteractivePrefix)));
@@ -81,6 +84,12 @@ public static class WindowsHost
     {
         __result = ServicePid() != null ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
         return false;
+    }
+
+    static void DriveTypePostfix(DriveInfo __instance, ref DriveType __result)
+    {
+        if (__instance.Name.StartsWith("/media/"))
+            __result = DriveType.Removable;
     }
 
     static bool UserInteractivePrefix(ref bool __result)

@@ -14,7 +14,8 @@ namespace CleanMyPCService.Tests
 {
     /// <summary>
     /// The reminder watchers as ReminderWatchersController started them in OnStart; each test
-    /// calls a watcher's timer callback instead of waiting for its timer.
+    /// calls a watcher's timer callback instead of waiting for its timer. The USB drive detector
+    /// runs on its own timer.
     /// </summary>
     [Collection("Service")]
     public class WatcherTests
@@ -185,6 +186,23 @@ namespace CleanMyPCService.Tests
             Assert.True(Host.WaitFor(() => (bool)ServiceFixture.Field(popups, "stopped"), 10000));
             Tick("popupsFiring", "CheckPopupsAndFire", "");
             Assert.False(Host.WaitFor(() => ServiceFixture.Reminders != "", 1000), ServiceFixture.Reminders);
+        }
+
+        [Fact]
+        public void A_drive_mounted_under_media_gives_the_usb_reminder()
+        {
+            string source = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cmp-usb")).FullName;
+            Directory.CreateDirectory("/media/cmp-usb");
+            string output;
+            Assert.Equal(0, Host.Run("mount", "--bind " + source + " /media/cmp-usb", "/", out output));
+            try
+            {
+                Assert.True(Reminded("-cmdline ReminderName=Usb/media/cmp-usb\n", 10000), ServiceFixture.Reminders);
+            }
+            finally
+            {
+                Host.Run("umount", "/media/cmp-usb", "/", out output);
+            }
         }
     }
 }
