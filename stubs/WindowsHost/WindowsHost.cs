@@ -62,6 +62,10 @@ public static class WindowsHost
 
     static bool StartPrefix()
     {
+        // mono-service starts nothing while its lock file exists, even one left by a service that
+        // was killed before it could remove it.
+        if (ServicePid() == null)
+            File.Delete(lockFile);
         Process.Start("mono-service", "-l:" + lockFile + " -d:" + folder + " " + Path.Combine(folder, "WindowsHost.exe")).WaitForExit();
         return false;
     }
