@@ -278,7 +278,7 @@ namespace CleanMyPCService
                 CleanMyPCService.Log(CleanMyPCLanguage.Instance.GetString(ds.lang_recycle_monitor_size) + (UserSettings.Current == null ? "null" : string.Empty + UserSettings.Current.AdvancedRecycleMonitorSize) + " bytes");
                 // A limit of zero or less turns monitoring off; the watchers still run and keep
                 // the total current.
-                DoRecycleMonitoring = UserSettings.Current.AdvancedRecycleMonitorSize > 0;
+                DoRecycleMonitoring = UserSettings.Current != null && UserSettings.Current.AdvancedRecycleMonitorSize > 0;
             }
         }
 
@@ -319,11 +319,14 @@ namespace CleanMyPCService
                     computingSizeThread = null;
                 }
 
-                FilesToDelete.Clear();
-                DirectoriesToDelete.Clear();
-                // The backing fields are set directly, so resetting the total to zero raises no
-                // size event.
-                trashSize = 0;
+                lock (addingToDeleteCollectionLock)
+                {
+                    FilesToDelete.Clear();
+                    DirectoriesToDelete.Clear();
+                    // The backing fields are set directly, so resetting the total to zero raises no
+                    // size event.
+                    trashSize = 0;
+                }
                 sizeComputed = false;
 
                 CleanMyPCService.Log(CleanMyPCLanguage.Instance.GetString(ds.lang_watchers_stopped));
@@ -410,9 +413,18 @@ namespace CleanMyPCService
                     FilesToDelete.Add(newPath, size);
                 }
                 else if (DirectoriesToDelete.Contains(oldPath))
-                {   // if it is a folder, then just chage the path
+                {   // if it is a folder, then chage its path and the paths of everything in it
                     DirectoriesToDelete.Remove(oldPath);
                     DirectoriesToDelete.Add(newPath);
+                    foreach (string file in new List<string>(FilesToDelete.Keys))
+                        if (file.StartsWith(oldPath + Path.DirectorySeparatorChar))
+                        {
+                            FilesToDelete.Add(newPath + file.Substring(oldPath.Length), FilesToDelete[file]);
+                            FilesToDelete.Remove(file);
+                        }
+                    for (int i = 0; i < DirectoriesToDelete.Count; ++i)
+                        if (DirectoriesToDelete[i].StartsWith(oldPath + Path.DirectorySeparatorChar))
+                            DirectoriesToDelete[i] = newPath + DirectoriesToDelete[i].Substring(oldPath.Length);
                 }
             }
         }
@@ -446,7 +458,7 @@ namespace CleanMyPCService
                             Path.Combine(directoryName, "$I" + fileName.Substring(2, fileName.Length - 2))))
                     || 
                     (SystemProfiler.OsVersion < OsVersion.OsVersion_Vista &&
-                    fileNameNoExt.StartsWith("INFO" + pathRoot, StringComparison.OrdinalIgnoreCase) &&
+                    fileNameNoExt.StartsWith("D" + pathRoot, StringComparison.OrdinalIgnoreCase) &&
                     long.TryParse(fileNameNoExt.Substring(2, fileNameNoExt.Length - 2), out long index));
             }
             return retVal;
@@ -542,9 +554,7 @@ namespace CleanMyPCService
             // deletion collection and keep the total folder size.
             foreach (var file in FilesToDelete)
             {
-                // This is a plain prefix match, so a sibling whose name starts with this folder's
-                // name (for example "…\a" and "…\ab") is removed as well.
-                if (file.Key.StartsWith(fullPath))
+                if (file.Key.StartsWith(fullPath + Path.DirectorySeparatorChar))
                 {
                     filesToRemove.Add(file.Key);
                     decreaseSize += file.Value;
@@ -559,7 +569,7 @@ namespace CleanMyPCService
             for (int i = DirectoriesToDelete.Count - 1; i >= 0; --i)
             {
                 string path = DirectoriesToDelete[i];
-                if (path.StartsWith(fullPath))
+                if (path.StartsWith(fullPath + Path.DirectorySeparatorChar))
                     DirectoriesToDelete.RemoveAt(i);
             }
 
