@@ -111,14 +111,15 @@ namespace CleanMyPCService
         }
 
         /// <summary>
-        /// Handles System log entries: an Information entry with id 1 and at least two strings is
-        /// read as new time, old time, and the clock shift is added to any stored CMPTimeDelta. For
-        /// example, new 10:05 and old 10:00 with a stored delta of 2 minutes gives 7 minutes.
+        /// Handles System log entries: an Information entry with id 1 from Kernel-General, the
+        /// clock change, with at least two strings is read as new time, old time, and the clock
+        /// shift is added to any stored CMPTimeDelta. For example, new 10:05 and old 10:00 with a
+        /// stored delta of 2 minutes gives 7 minutes.
         /// </summary>
         static private void systemEventsLog_EntryWritten(object sender, EntryWrittenEventArgs e)
         {
             if (e.Entry.EntryType == EventLogEntryType.Information)
-                if (e.Entry.InstanceId == 1)
+                if (e.Entry.InstanceId == 1 && e.Entry.Source == "Microsoft-Windows-Kernel-General")
                     if (e.Entry.ReplacementStrings.Length >= 2)
                     {
                         DateTime newTimeValue;
@@ -270,7 +271,7 @@ namespace CleanMyPCService
 
                 // Clock changes are tracked from the System log on this branch and from the
                 // Security audit log on the other; each branch wires its own handler.
-                if (SystemProfiler.OsVersion >= OsVersion.OsVersion_W2K)
+                if (SystemProfiler.OsVersion >= OsVersion.OsVersion_Vista)
                 {
 
                     systemEventsLog = new EventLog("System");

@@ -51,8 +51,9 @@ namespace CleanMyPCService.Tests
             SaveSettings(new UserSettings { TimeDeltaTicks = TimeSpan.FromMinutes(2).Ticks });
             using (new ServiceRun(folder, environment))
             {
-                WriteSystemEvent(environment, "not a date", "10:00");
-                WriteSystemEvent(environment, "2026-12-14 10:05", "2026-12-14 10:00");
+                WriteSystemEvent(environment, "Kernel-General", "not a date", "10:00");
+                WriteSystemEvent(environment, "Power-Troubleshooter", "2026-12-14 11:00", "2026-12-14 10:00");
+                WriteSystemEvent(environment, "Kernel-General", "2026-12-14 10:05", "2026-12-14 10:00");
                 Assert.True(Host.WaitFor(() => Host.ReadAll(InFolder(UserSettings.PathToSave)).Contains(">" + TimeSpan.FromMinutes(7).Ticks + "<")));
             }
             using (var service = new ServiceRun(folder, environment))
@@ -60,15 +61,15 @@ namespace CleanMyPCService.Tests
         }
 
         /// <summary>
-        /// An Information entry with id 1 in the System log, written by another process: Mono's
-        /// local event log crashes a process at its exit.
+        /// An Information entry with id 1 from Microsoft-Windows-SOURCE in the System log, written
+        /// by another process: Mono's local event log crashes a process at its exit.
         /// </summary>
-        private void WriteSystemEvent(Dictionary<string, string> environment, string newTime, string oldTime)
+        private void WriteSystemEvent(Dictionary<string, string> environment, string source, string newTime, string oldTime)
         {
             string script = InFolder("event.csx");
-            File.WriteAllText(script,
-                "if (!System.Diagnostics.EventLog.SourceExists(\"Kernel-General\")) System.Diagnostics.EventLog.CreateEventSource(new System.Diagnostics.EventSourceCreationData(\"Kernel-General\", \"System\"));\n" +
-                "System.Diagnostics.EventLog.WriteEvent(\"Kernel-General\", new System.Diagnostics.EventInstance(1, 0, System.Diagnostics.EventLogEntryType.Information), \"" + newTime + "\", \"" + oldTime + "\");\n");
+            File.WriteAllText(script, "var source = \"Microsoft-Windows-" + source + "\";\n" +
+                "if (!System.Diagnostics.EventLog.SourceExists(source)) System.Diagnostics.EventLog.CreateEventSource(new System.Diagnostics.EventSourceCreationData(source, \"System\"));\n" +
+                "System.Diagnostics.EventLog.WriteEvent(source, new System.Diagnostics.EventInstance(1, 0, System.Diagnostics.EventLogEntryType.Information), \"" + newTime + "\", \"" + oldTime + "\");\n");
             string output;
             Host.Run("csharp", script, folder, out output, environment);
         }
