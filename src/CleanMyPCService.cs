@@ -472,15 +472,22 @@ namespace CleanMyPCService
                         if (UserSettings.Current.EnableSecureEraseDropAgent)
                         {
                             UserSettings.Current.EnableSecureEraseDropAgent = false;
-                            SecureEraseStarterService.StartOrStopEraseDropAgent(-1, false, false);
-                            UserSettings.Current.EnableSecureEraseDropAgent = true;
+                            try
+                            {
+                                SecureEraseStarterService.StartOrStopEraseDropAgent(-1, false, false);
+                            }
+                            finally
+                            {
+                                UserSettings.Current.EnableSecureEraseDropAgent = true;
+                            }
                         }
                     }
                     SecureEraseStarterService.StartOrStopEraseDropAgent(-1, false, false);
                 }
             }
-            catch (Exception)
+            catch (Exception exc)
             {
+                Log(exc.ToString());
             }
         }
 
