@@ -34,9 +34,9 @@ namespace CleanMyPCService
 
                             ProcessStartInfo startInfo1 = new ProcessStartInfo("sc.exe");
 
-                            // Newer Windows versions get the NT service name, auto start and the
-                            // LocalSystem account; older ones use the plain name with sc defaults.
-                            // The later failure and description calls always use the NT name.
+                            // Newer Windows versions get auto start and the LocalSystem account;
+                            // older ones use sc defaults. Both names are the one the service runs
+                            // under, which the later failure and description calls use too.
                             if (Environment.OSVersion.Version > new Version(5, 3))
                             {
                                 String s = string.Format(

@@ -6,7 +6,7 @@ namespace CleanMyPC.Common
     public static class ProgramNames
     {
         public const string ReminderSystemServiceNameNT = "CleanMyPCService";
-        public const string ReminderSystemServiceName = "CleanMyPCServiceXP";
+        public const string ReminderSystemServiceName = "CleanMyPCService";
         public const string ReminderSystemProcessName = "ReminderSystem";
         public const string ReminderSystemProcessNameNT = "ReminderSystemNT";
         public const string SecureEraseDropAgentProcessName = "SecureEraseDropAgent";
