@@ -6,11 +6,14 @@
 // this one service in this host's folder: Start runs mono-service with CleanMyPCService.lock, Stop
 // sends SIGTERM to the pid in that lock, and Status is Running while that pid lives.
 // A drive mounted under /media/, where Linux mounts removable media, reports itself Removable.
+// Mono fills its configuration's tables on first use without a lock, so the five WCF hosts that
+// OnStart opens at once could collide there; the system.serviceModel sections are read first here.
 // Started with
 // arguments it reports an interactive launch, as a console on Windows does. Then it runs
 // CleanMyPCService.exe's own Main with the same arguments; mono-service starts it with none, so
 // Main runs the service as the SCM would.
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.ServiceProcess;
@@ -44,6 +47,9 @@ public static class WindowsHost
         if (interactiveLaunch)
             harmony.Patch(AccessTools.PropertyGetter(typeof(Environment), nameof(Environment.UserInteractive)),
                 prefix: new HarmonyMethod(typeof(WindowsHost), nameof(UserInteractivePrefix)));
+        var serviceModel = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).GetSectionGroup("system.serviceModel");
+        foreach (string section in serviceModel.Sections.Keys)
+            ConfigurationManager.GetSection(serviceModel.SectionGroupName + "/" + section);
     }
 
     static bool SkipPrefix()
