@@ -462,8 +462,8 @@ namespace CleanMyPCService
                     // Setting Current to null makes the next read of UserSettings.Current load the
                     // settings from disk again.
                     UserSettings.Current = null;
-                    CleanMyPCWacther.DoRecycleMonitoring = (UserSettings.Current.AdvancedRecycleMonitorSize > 0);
-                    CleanMyPCWacther.UpdateState();
+                    CleanMyPCWatcher.DoRecycleMonitoring = (UserSettings.Current.AdvancedRecycleMonitorSize > 0);
+                    CleanMyPCWatcher.UpdateState();
                     if (prevInterfaceLanguage != UserSettings.Current.InterfaceLanguage)
                     {
                         // When the interface language has changed, the agent is stopped with the

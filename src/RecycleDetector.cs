@@ -14,7 +14,7 @@ namespace CleanMyPCService
 
         public void StartTimer()
         {
-            CleanMyPCWacther.StartWatcher();
+            CleanMyPCWatcher.StartWatcher();
             TimeSpan interval = TimeSpan.FromMinutes(10);
             timer = new Timer(OnTimerElapsed, null, interval, interval);
         }
@@ -31,8 +31,8 @@ namespace CleanMyPCService
 
         internal void OnTimerElapsed(object state)
         {
-            CleanMyPCWacther.RecycleBinTimerElapsed = true;
-            CleanMyPCWacther.UpdateState();
+            CleanMyPCWatcher.RecycleBinTimerElapsed = true;
+            CleanMyPCWatcher.UpdateState();
         }
     }
 }

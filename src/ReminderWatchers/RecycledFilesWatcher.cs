@@ -45,7 +45,7 @@ namespace CleanMyPCService.ReminderWatchers
         {
             lock (stoppingLockObj)
             {
-                CleanMyPCWacther.FileSystemEntryDeleted += CleanMyPCWacther_FileSystemEntryDeleted;
+                CleanMyPCWatcher.FileSystemEntryDeleted += CleanMyPCWatcher_FileSystemEntryDeleted;
                 stopped = false;
             }
         }
@@ -70,7 +70,7 @@ namespace CleanMyPCService.ReminderWatchers
             }
         }
 
-        private void CleanMyPCWacther_FileSystemEntryDeleted(string path)
+        private void CleanMyPCWatcher_FileSystemEntryDeleted(string path)
         {
             lock (listUsageLockObj)
             {
@@ -86,7 +86,7 @@ namespace CleanMyPCService.ReminderWatchers
             lock (stoppingLockObj)
             {
                 stopped = true;
-                CleanMyPCWacther.FileSystemEntryDeleted -= CleanMyPCWacther_FileSystemEntryDeleted;
+                CleanMyPCWatcher.FileSystemEntryDeleted -= CleanMyPCWatcher_FileSystemEntryDeleted;
             }
         }
 

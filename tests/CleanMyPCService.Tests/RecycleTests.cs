@@ -7,7 +7,7 @@ using Xunit;
 namespace CleanMyPCService.Tests
 {
     /// <summary>
-    /// The recycle bin as RecycleDetector, CleanMyPCWacther and RecycledFilesWatcher watch it
+    /// The recycle bin as RecycleDetector, CleanMyPCWatcher and RecycledFilesWatcher watch it
     /// after OnStart; the bin is a folder of the test's (lower-case names: the watcher
     /// lower-cases paths).
     /// </summary>
@@ -23,7 +23,7 @@ namespace CleanMyPCService.Tests
             bin = fixture.Recycler;
             foreach (string entry in Directory.GetFileSystemEntries(bin))
                 if (File.Exists(entry)) File.Delete(entry); else Directory.Delete(entry, true);
-            Assert.True(Host.WaitFor(() => CleanMyPCWacther.SizeComputed && CleanMyPCWacther.TrashSize == 0), "size " + CleanMyPCWacther.TrashSize);
+            Assert.True(Host.WaitFor(() => CleanMyPCWatcher.SizeComputed && CleanMyPCWatcher.TrashSize == 0), "size " + CleanMyPCWatcher.TrashSize);
         }
 
         /// <summary>
@@ -43,17 +43,17 @@ namespace CleanMyPCService.Tests
 
         private static void AssertSize(long size)
         {
-            Assert.True(Host.WaitFor(() => CleanMyPCWacther.TrashSize == size), "size " + CleanMyPCWacther.TrashSize + ", expected " + size);
+            Assert.True(Host.WaitFor(() => CleanMyPCWatcher.TrashSize == size), "size " + CleanMyPCWatcher.TrashSize + ", expected " + size);
         }
 
         [Fact]
         public void The_total_follows_the_bins_files_and_passes_the_limit_only_above_it()
         {
-            CleanMyPCWacther.StopWatcher();
+            CleanMyPCWatcher.StopWatcher();
             Write("a.txt", 30);
             Write("desktop.ini", 5);
-            CleanMyPCWacther.StartWatcher();
-            Assert.True(Host.WaitFor(() => CleanMyPCWacther.SizeComputed));
+            CleanMyPCWatcher.StartWatcher();
+            Assert.True(Host.WaitFor(() => CleanMyPCWatcher.SizeComputed));
             AssertSize(30);
 
             Write("b.txt", 40);
@@ -61,7 +61,7 @@ namespace CleanMyPCService.Tests
             File.AppendAllText(Path.Combine(bin, "b.txt"), new string('x', 10));
             AssertSize(80);
             File.Move(Path.Combine(bin, "b.txt"), Path.Combine(bin, "c.txt"));
-            Assert.True(Host.WaitFor(() => CleanMyPCWacther.FilesToDelete.ContainsKey(Path.Combine(bin, "c.txt"))));
+            Assert.True(Host.WaitFor(() => CleanMyPCWatcher.FilesToDelete.ContainsKey(Path.Combine(bin, "c.txt"))));
             File.Delete(Path.Combine(bin, "a.txt"));
             AssertSize(50);
             string outside = Path.Combine(Path.GetTempPath(), "cmp-folder-" + Guid.NewGuid().ToString("N"));
@@ -69,17 +69,17 @@ namespace CleanMyPCService.Tests
             File.WriteAllText(Path.Combine(outside, "d.txt"), new string('x', 50));
             Directory.Move(outside, Path.Combine(bin, "folder"));
             AssertSize(100);
-            Assert.False(CleanMyPCWacther.NeedCleanRecycle);
+            Assert.False(CleanMyPCWatcher.NeedCleanRecycle);
             Write("e.txt", 1);
             AssertSize(101);
-            Assert.True(CleanMyPCWacther.NeedCleanRecycle);
+            Assert.True(CleanMyPCWatcher.NeedCleanRecycle);
         }
 
         [Fact]
         public void The_client_hears_of_a_changed_bin_over_the_limit_once_the_detector_has_ticked()
         {
             var client = new TrashMonitorClient();
-            CleanMyPCWacther.RecycleBinTimerElapsed = false;
+            CleanMyPCWatcher.RecycleBinTimerElapsed = false;
             Write("big.txt", 150);
             AssertSize(150);
             var detector = (RecycleDetector)ServiceFixture.Field(typeof(CleanMyPCService), "recycleDetector");
@@ -112,7 +112,7 @@ namespace CleanMyPCService.Tests
             Assert.Equal("100 False False", client.Finished);
             Assert.Equal(100, client.Progress.Last());
             Assert.Empty(Directory.GetFileSystemEntries(bin));
-            Assert.False(CleanMyPCWacther.RecycleBinChanged);
+            Assert.False(CleanMyPCWatcher.RecycleBinChanged);
 
             Write("sub2/f3.txt", 80);
             Write("f4.txt", 10);
@@ -127,8 +127,8 @@ namespace CleanMyPCService.Tests
                 Write("many/" + i + ".txt", 1);
             AssertSize(3080);
             client.Finished = null;
-            CleanMyPCWacther.StartClean(-1);
-            CleanMyPCWacther.CancelClean();
+            CleanMyPCWatcher.StartClean(-1);
+            CleanMyPCWatcher.CancelClean();
             Assert.False(Host.WaitFor(() => client.Finished != null, 3000));
             Assert.NotEmpty(Directory.GetFiles(Path.Combine(bin, "many")));
         }

@@ -93,15 +93,15 @@ namespace CleanMyPCService.Tests
         {
             ServiceFixture.SaveSettings(settings => settings.AdvancedRecycleMonitorSize = 0);
             fixture.Service.Command(CmpSystemResetCommands.ReloadSettings);
-            Assert.False(CleanMyPCWacther.DoRecycleMonitoring);
-            Assert.False(CleanMyPCWacther.NeedCleanRecycle);
+            Assert.False(CleanMyPCWatcher.DoRecycleMonitoring);
+            Assert.False(CleanMyPCWatcher.NeedCleanRecycle);
 
             var agents = WcfTests.Agents();
             ServiceFixture.SaveSettings(settings => { settings.AdvancedRecycleMonitorSize = 100; settings.InterfaceLanguage = "Deutsch"; });
             try
             {
                 fixture.Service.Command(CmpSystemResetCommands.ReloadSettings);
-                Assert.True(CleanMyPCWacther.DoRecycleMonitoring);
+                Assert.True(CleanMyPCWatcher.DoRecycleMonitoring);
                 Assert.True(Host.WaitFor(() => WcfTests.Agents().Except(agents).Count() == 1 && agents.Except(WcfTests.Agents()).Any()));
             }
             finally

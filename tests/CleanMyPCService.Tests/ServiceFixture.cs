@@ -29,7 +29,7 @@ namespace CleanMyPCService.Tests
                 File.Delete(file);
             ClearReminders();
             Directory.CreateDirectory(Recycler);
-            CleanMyPCWacther.recycles = new List<string> { Recycler };
+            CleanMyPCWatcher.recycles = new List<string> { Recycler };
             SaveSettings(settings => { settings.AdvancedRecycleMonitorSize = 100; settings.EnableSecureEraseDropAgent = true; });
             Service = new TestService();
             Service.Start();

@@ -169,7 +169,7 @@ namespace CleanMyPCService.Tests
             try
             {
                 ServiceFixture.Client<IActivationNTService>(WCFServiceName.ActivationNT).ReportActivation();
-                Assert.False(CleanMyPCWacther.DoRecycleMonitoring);
+                Assert.False(CleanMyPCWatcher.DoRecycleMonitoring);
                 Assert.Equal("", ServiceFixture.Reminders);
                 Assert.False(Activation.IsActivated);
                 Assert.True(Activation.IsTrial());

@@ -54,9 +54,9 @@ namespace CleanMyPCService.WCFServices.TrashMonitor
             {
                 oldInstance = Instance;
                 Instance = this;
-                CleanMyPCWacther.TrashSizeChanged = OnTrashSizeChanged;
-                CleanMyPCWacther.CleanProgressChanged = progress => Notify(() => callback.CleanProgressChanged(progress));
-                CleanMyPCWacther.CleanFinished = OnCleanFinished;
+                CleanMyPCWatcher.TrashSizeChanged = OnTrashSizeChanged;
+                CleanMyPCWatcher.CleanProgressChanged = progress => Notify(() => callback.CleanProgressChanged(progress));
+                CleanMyPCWatcher.CleanFinished = OnCleanFinished;
             }
             if (InstanceChanged != null)
                 InstanceChanged(this, oldInstance);
@@ -64,12 +64,12 @@ namespace CleanMyPCService.WCFServices.TrashMonitor
 
         public void StartClean(long availableSize)
         {
-            CleanMyPCWacther.StartClean(availableSize);
+            CleanMyPCWatcher.StartClean(availableSize);
         }
 
         public void CancelClean()
         {
-            CleanMyPCWacther.CancelClean();
+            CleanMyPCWatcher.CancelClean();
         }
 
         public void SetAutomaticCleanupWindowIsOpen(bool isOpen)
@@ -80,14 +80,14 @@ namespace CleanMyPCService.WCFServices.TrashMonitor
 
         private void OnTrashSizeChanged(long trashSize)
         {
-            if (CleanMyPCWacther.NeedCleanRecycle)
+            if (CleanMyPCWatcher.NeedCleanRecycle)
                 Notify(() => callback.TrashSizeChanged(trashSize));
         }
 
         private void OnCleanFinished(long cleanedSize, bool somethingBig, bool somethingSmall)
         {
-            CleanMyPCWacther.RecycleBinChanged = false;
-            CleanMyPCWacther.RecycleBinTimerElapsed = false;
+            CleanMyPCWatcher.RecycleBinChanged = false;
+            CleanMyPCWatcher.RecycleBinTimerElapsed = false;
             Notify(() => callback.CleanFinished(cleanedSize, somethingBig, somethingSmall));
         }
 

@@ -15,7 +15,7 @@ namespace CleanMyPCService
     /// seen in them, the directories seen, and the running total, kept current by file system
     /// watchers so a clean does not have to scan the bins again.
     /// </summary>
-    public class CleanMyPCWacther
+    public class CleanMyPCWatcher
     {
         /// <summary>
         /// Read once, when the type is first used; bins that appear later are not watched until the
@@ -641,7 +641,7 @@ namespace CleanMyPCService
                 lock (addingToDeleteCollectionLock)
                 {
                     cleaningInProgress = true;
-                    trashSize = CleanMyPCWacther.trashSize;
+                    trashSize = CleanMyPCWatcher.trashSize;
                     filesToDelete = new Dictionary<string, long>(FilesToDelete);            // Copy the collection
                     directoriesToDelete = new List<string>(DirectoriesToDelete);            // of files and folders
                 }
@@ -672,7 +672,7 @@ namespace CleanMyPCService
                         {
                             if (FilesToDelete.ContainsKey(file.Key))
                             {
-                                CleanMyPCWacther.TrashSize -= CleanMyPCWacther.FilesToDelete[file.Key];
+                                CleanMyPCWatcher.TrashSize -= CleanMyPCWatcher.FilesToDelete[file.Key];
                                 FilesToDelete.Remove(file.Key);
                             }
                         }
