@@ -409,8 +409,6 @@ namespace CleanMyPCService
             {
                 ThreadStart logonHandler = () =>
                 {
-                    Process[] cmpProc = null;
-
                     // Polls for about 5 s, 10 times 500 ms, for the desktop app in the new
                     // session; the loop always runs all ten passes, and the handler goes on
                     // whether or not the app is found.

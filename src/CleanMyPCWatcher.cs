@@ -459,7 +459,7 @@ namespace CleanMyPCService
                     || 
                     (SystemProfiler.OsVersion < OsVersion.OsVersion_Vista &&
                     fileNameNoExt.StartsWith("D" + pathRoot, StringComparison.OrdinalIgnoreCase) &&
-                    long.TryParse(fileNameNoExt.Substring(2, fileNameNoExt.Length - 2), out long index));
+                    long.TryParse(fileNameNoExt.Substring(2, fileNameNoExt.Length - 2), out _));
             }
             return retVal;
         }
@@ -683,7 +683,7 @@ namespace CleanMyPCService
                     // File progress spans 0 to 95 percent, and 100 is sent at the end. For
                     // example, 50 of 200 bytes gives 23.75. A captured total of zero gives
                     // infinity or NaN.
-                    var newProgress = ((double)progress) * 95.0 / ((double)trashSize);
+                    var newProgress = progress * 95.0 / trashSize;
                     // Reports are sent only after a rise of at least half a point, so large lists
                     // do not flood the callback.
                     if ((newProgress - lastProgress) >= 0.5)
@@ -721,7 +721,7 @@ namespace CleanMyPCService
                 {
                     cleaningInProgress = false;
                 }
-            }) { IsBackground = true, Name = "CleanMyPCService.CleanMyPCWatcher.StartClean>Thread" }; ;
+            }) { IsBackground = true, Name = "CleanMyPCService.CleanMyPCWatcher.StartClean>Thread" };
             cleaningThread.Start();
         }
 

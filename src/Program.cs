@@ -60,7 +60,7 @@ namespace CleanMyPCService
 
                             // Each sc.exe call gets up to 10 s to finish; its result is not
                             // checked, and setup goes on to the next call either way.
-                            bool ok = proc.WaitForExit(10000);
+                            proc.WaitForExit(10000);
 
 
                             ProcessStartInfo startInfo2 = new ProcessStartInfo("sc.exe");
@@ -75,7 +75,7 @@ namespace CleanMyPCService
                                 startInfo2.WindowStyle = ProcessWindowStyle.Hidden;
                                 startInfo2.CreateNoWindow = true;
                                 proc = Process.Start(startInfo2);
-                                ok = proc.WaitForExit(10000);
+                                proc.WaitForExit(10000);
                             }
 
 
@@ -87,7 +87,7 @@ namespace CleanMyPCService
                                 startInfo3.WindowStyle = ProcessWindowStyle.Hidden;
                                 startInfo3.CreateNoWindow = true;
                                 proc = Process.Start(startInfo3);
-                                ok = proc.WaitForExit(10000);
+                                proc.WaitForExit(10000);
                             }
 
                         }
@@ -105,7 +105,7 @@ namespace CleanMyPCService
                             startInfo4.CreateNoWindow = true;
                             Process proc = Process.Start(startInfo4);
 
-                            bool ok = proc.WaitForExit(10000);
+                            proc.WaitForExit(10000);
                         }
                         catch
                         {

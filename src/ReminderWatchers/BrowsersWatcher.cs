@@ -79,10 +79,10 @@ namespace CleanMyPCService.ReminderWatchers
 
                 // Copies the keys first because SetIsInUse below writes to the dictionary, and
                 // changing it while enumerating its keys would throw.
-                List<int> previusKnownSessions = new List<int>(info.IsInUseBySession.Keys);
-                for (int j = 0; j < previusKnownSessions.Count; ++j)
+                List<int> previousKnownSessions = new List<int>(info.IsInUseBySession.Keys);
+                for (int j = 0; j < previousKnownSessions.Count; ++j)
                 {
-                    int ses = previusKnownSessions[j];
+                    int ses = previousKnownSessions[j];
                     if (!usedSessions.Contains(ses))
                     {
                         // Only a running-to-closed change fires the reminder; sessions already

@@ -127,7 +127,7 @@ namespace CleanMyPCService.ReminderWatchers
                 {
                     // Argument order: reminder name; popup flags as an int; trash size; hiberfile
                     // size.
-                    string cmdline = string.Concat(new object[] { "-cmdline ", ReminderSecondStageCommandLineParser.ReminderNameTag, "=", ReminderSecondStageCommandLineParser.ReminderNameGeneral, ";", (int)popup, ";", trashSize, ";", hiberfileSize });
+                    string cmdline = "-cmdline " + ReminderSecondStageCommandLineParser.ReminderNameTag + "=" + ReminderSecondStageCommandLineParser.ReminderNameGeneral + ";" + (int)popup + ";" + trashSize + ";" + hiberfileSize;
                     CmpProcessCreation.StartReminderSystem(cmdline, -1);
                 }
             }
